@@ -265,7 +265,7 @@ public class ImapIdleClient : IDisposable
         {
             var message = messages[e.Index];
 
-            Logger?.LogDebug("{0}: message #{1} has been expunged: {2}", folder?.Name, e.Index, message.Envelope.Subject);
+            Logger?.LogDebug("{0}: message #{1} has been expunged: {2}", folder?.Name, e.Index, message.Envelope?.Subject);
             messages.RemoveAt(e.Index);
         }
         else
