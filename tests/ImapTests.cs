@@ -25,6 +25,7 @@ public class ImapTests : IClassFixture<DovecotServer>
     /// </summary>
     private (ImapIdleClient Client, Task Running) Watch(string user)
     {
+        // Unlike null, NullLogger lets the log calls evaluate their arguments, as a real logger does.
         var watch = new ImapIdleClient(server.Settings(user), NullLogger.Instance, stop.Token);
         watch.OnNewMessage = summary => reported.Add((summary.UniqueId, watch.GetMessageAsync(summary.UniqueId).Result?.Subject));
         return (watch, Task.Run(watch.RunAsync));
