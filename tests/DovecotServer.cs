@@ -2,8 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net.Sockets;
-using System.Threading;
 using MailKit;
 using MailKit.Net.Imap;
 using MailKit.Security;
@@ -38,18 +36,7 @@ public sealed class DovecotServer : IDisposable
         File.WriteAllText(config, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "dovecot.conf")).Replace("DIR", folder));
         File.WriteAllLines(Path.Combine(folder, "users"), new[] { "watch", "kick", "expunge" }.Select(user => $"{user}:{{PLAIN}}{Password}"));
         dovecot = Process.Start("dovecot", $"-F -c {config}");
-        for (var tries = 0; ; tries++)
-        {
-            try
-            {
-                using var client = new TcpClient("127.0.0.1", Port);
-                return;
-            }
-            catch (SocketException) when (tries < 50)
-            {
-                Thread.Sleep(100);
-            }
-        }
+        SmtpTestServer.WaitForPort(Port);
     }
 
     public ImapIdleClientSettings Settings(string user) => new()

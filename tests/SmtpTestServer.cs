@@ -69,7 +69,10 @@ public sealed class SmtpTestServer : IDisposable
         return X509CertificateLoader.LoadPkcs12(certificate.Export(X509ContentType.Pfx), null);
     }
 
-    private static void WaitForPort(int port)
+    /// <summary>
+    /// Waits until a server listens on the loopback port.
+    /// </summary>
+    internal static void WaitForPort(int port)
     {
         for (var tries = 0; ; tries++)
         {
