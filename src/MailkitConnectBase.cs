@@ -26,9 +26,6 @@ namespace QuaraNo.Common.Mail
                 {
                     // We can't check what is "Unknown " on this system
                     if (status.StatusInformation.Contains("Unknown unable to get certificate CRL")) continue;
-                    // Self-signed certificates with an untrusted root are valid. 
-                    if (certificate.Subject == certificate.Issuer && status.Status == X509ChainStatusFlags.UntrustedRoot)
-                        continue;
                     // RevocationStatusUnknown is not supported so we ignore it.
                     if (status.Status != X509ChainStatusFlags.RevocationStatusUnknown)
                     {

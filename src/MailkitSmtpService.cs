@@ -178,7 +178,7 @@ namespace QuaraNo.Common.Mail
             var client = disposer.Add(CreateSmtpClient());
             var cancel = disposer.Add(new CancellationTokenSource());
             client.ServerCertificateValidationCallback = ValidateCertificate;
-            client.Connect(smtpSettings.Hostname, smtpSettings.Port, smtpSettings.UseSSL ? MailKit.Security.SecureSocketOptions.SslOnConnect : MailKit.Security.SecureSocketOptions.None, cancel.Token);
+            client.Connect(smtpSettings.Hostname, smtpSettings.Port, smtpSettings.UseSSL ? MailKit.Security.SecureSocketOptions.SslOnConnect : MailKit.Security.SecureSocketOptions.StartTlsWhenAvailable, cancel.Token);
             Authenticate(client, cancel, smtpSettings.Username, smtpSettings.Password);
             client.Send(message, cancel.Token);
             client.Disconnect(true, cancel.Token);
@@ -190,7 +190,7 @@ namespace QuaraNo.Common.Mail
         }
         protected virtual void Authenticate(SmtpClient client, CancellationTokenSource cancel, string username, string password)
         {
-            if (SmtpSettings?.AllowXOAuth2 == true
+            if (SmtpSettings?.AllowXOAuth2 != true
                 && client.AuthenticationMechanisms.Contains(KeyXOAuth2))
             {
                 client.AuthenticationMechanisms.Remove(KeyXOAuth2);

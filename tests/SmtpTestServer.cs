@@ -18,25 +18,33 @@ using SmtpServer.Storage;
 namespace QuaraNo.Common.Mail.Tests;
 
 /// <summary>
-/// An in-process SMTP server on loopback: port 25 plain, SslPort with a certificate for localhost,
-/// OtherNamePort with a certificate for another name. It keeps each message it receives by Message-ID.
+/// An in-process SMTP server on loopback: port 25 with STARTTLS and SslPort, both with a certificate for
+/// localhost that the current user's root store trusts while the server runs; OtherNamePort with a
+/// certificate for another name and UntrustedPort with an untrusted one for localhost. It keeps each
+/// message it receives by Message-ID.
 /// </summary>
 public sealed class SmtpTestServer : IDisposable
 {
-    public const int SslPort = 10465, OtherNamePort = 10466;
+    public const int SslPort = 10465, OtherNamePort = 10466, UntrustedPort = 10467;
 
     public readonly ConcurrentDictionary<string, (MimeMessage Message, string[] Recipients)> Received = new();
     public (string User, string Password) Login;
 
     private readonly CancellationTokenSource stop = new();
     private readonly SmtpServer.SmtpServer smtp;
+    private readonly X509Certificate2 trusted;
 
     public SmtpTestServer()
     {
+        var localhost = Certificate("localhost");
+        trusted = X509CertificateLoader.LoadCertificate(localhost.RawData);
+        using (var root = new X509Store(StoreName.Root, StoreLocation.CurrentUser, OpenFlags.ReadWrite))
+            root.Add(trusted);
         var options = new SmtpServerOptionsBuilder().ServerName("localhost")
-            .Endpoint(e => e.Endpoint(new IPEndPoint(IPAddress.Loopback, 25)))
-            .Endpoint(e => e.Endpoint(new IPEndPoint(IPAddress.Loopback, SslPort)).IsSecure(true).Certificate(Certificate("localhost")))
+            .Endpoint(e => e.Endpoint(new IPEndPoint(IPAddress.Loopback, 25)).Certificate(localhost))
+            .Endpoint(e => e.Endpoint(new IPEndPoint(IPAddress.Loopback, SslPort)).IsSecure(true).Certificate(localhost))
             .Endpoint(e => e.Endpoint(new IPEndPoint(IPAddress.Loopback, OtherNamePort)).IsSecure(true).Certificate(Certificate("other.example.test")))
+            .Endpoint(e => e.Endpoint(new IPEndPoint(IPAddress.Loopback, UntrustedPort)).IsSecure(true).Certificate(Certificate("localhost")))
             .Build();
         var services = new SmtpServer.ComponentModel.ServiceProvider();
         // The server disposes a disposable store after each session, so the store is a class of its own.
@@ -44,7 +52,7 @@ public sealed class SmtpTestServer : IDisposable
         services.Add(new DelegatingUserAuthenticator((user, password) => { Login = (user, password); return true; }));
         smtp = new SmtpServer.SmtpServer(options, services);
         _ = smtp.StartAsync(stop.Token);
-        foreach (var port in new[] { 25, SslPort, OtherNamePort })
+        foreach (var port in new[] { 25, SslPort, OtherNamePort, UntrustedPort })
             WaitForPort(port);
     }
 
@@ -65,6 +73,8 @@ public sealed class SmtpTestServer : IDisposable
         var san = new SubjectAlternativeNameBuilder();
         san.AddDnsName(name);
         request.CertificateExtensions.Add(san.Build());
+        // Without it, the chain does not find the certificate in the user's root store.
+        request.CertificateExtensions.Add(X509AuthorityKeyIdentifierExtension.CreateFromSubjectKeyIdentifier(new X509SubjectKeyIdentifierExtension(request.PublicKey, false)));
         using var certificate = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
         return X509CertificateLoader.LoadPkcs12(certificate.Export(X509ContentType.Pfx), null);
     }
@@ -89,5 +99,10 @@ public sealed class SmtpTestServer : IDisposable
         }
     }
 
-    public void Dispose() => stop.Cancel();
+    public void Dispose()
+    {
+        stop.Cancel();
+        using var root = new X509Store(StoreName.Root, StoreLocation.CurrentUser, OpenFlags.ReadWrite);
+        root.Remove(trusted);
+    }
 }

@@ -105,15 +105,24 @@ public class SmtpTests : IClassFixture<SmtpTestServer>
 
         Assert.Equal("Over SSL", server.Received[id].Message.TextBody);
         Assert.Equal(("user", "secret"), server.Login);
+
+        // Without UseSSL the login goes over STARTTLS: the server offers no AUTH on a plain connection.
+        settings.Port = 25;
+        settings.UseSSL = false;
+        settings.Username = "starttls";
+        new MailkitSmtpService(settings).SendMessage(settings, disposer, message);
+        Assert.Equal(("starttls", "secret"), server.Login);
     }
 
     [Fact]
-    public void RefusesACertificateForAnotherNameAndAMissingSender()
+    public void RefusesAnUntrustedOrMisnamedCertificateAndAMissingSender()
     {
         var settings = Settings(SmtpTestServer.OtherNamePort);
         settings.UseSSL = true;
         var service = new MailkitSmtpService(settings);
 
+        Assert.Throws<SslHandshakeException>(() => service.SendMessage(settings, "anna@example.test", "Hello", "<p>Hi</p>", null));
+        settings.Port = SmtpTestServer.UntrustedPort;
         Assert.Throws<SslHandshakeException>(() => service.SendMessage(settings, "anna@example.test", "Hello", "<p>Hi</p>", null));
 
         settings.AddressFrom = null;
