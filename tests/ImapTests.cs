@@ -23,10 +23,10 @@ public class ImapTests : IClassFixture<DovecotServer>
     /// <summary>
     /// Watches the user's inbox as a caller does: each new message is read with GetMessageAsync from OnNewMessage.
     /// </summary>
-    private (ImapIdleClient Client, Task Running) Watch(string user)
+    private (ImapIdleClient Client, Task Running) Watch(string user, ImapIdleClient watch = null)
     {
         // Unlike null, NullLogger lets the log calls evaluate their arguments, as a real logger does.
-        var watch = new ImapIdleClient(server.Settings(user), NullLogger.Instance, stop.Token);
+        watch ??= new ImapIdleClient(server.Settings(user), NullLogger.Instance, stop.Token);
         watch.OnNewMessage = summary => reported.Add((summary.UniqueId, watch.GetMessageAsync(summary.UniqueId).Result?.Subject));
         return (watch, Task.Run(watch.RunAsync));
     }
@@ -61,9 +61,17 @@ public class ImapTests : IClassFixture<DovecotServer>
     public async Task GoesOnAfterTheServerDropsTheConnection()
     {
         server.Append("kick", "before");
-        var (_, running) = Watch("kick");
-        Assert.Equal("before", Next().Subject);
+        var watch = new DroppedWatch(server.Settings("kick"), stop.Token);
+        var (_, running) = Watch("kick", watch);
+        var before = Next();
+        Assert.Equal("before", before.Subject);
 
+        // The message is expunged while the watch is disconnected, so the watch hears nothing of it.
+        watch.WhileDown = () =>
+        {
+            watch.SetFlagsAsync(before.Uid, MessageFlags.Deleted).Wait();
+            watch.ExpungeAsync().Wait();
+        };
         server.Kick("kick");
         // The watch reconnects before the next message arrives.
         Thread.Sleep(2000);
@@ -71,6 +79,21 @@ public class ImapTests : IClassFixture<DovecotServer>
 
         Assert.Equal("after", Next().Subject);
         await StopAsync(running);
+    }
+
+    /// <summary>
+    /// Runs WhileDown when the connection has dropped, before the watch reconnects.
+    /// </summary>
+    private class DroppedWatch(ImapIdleClientSettings settings, CancellationToken token) : ImapIdleClient(settings, NullLogger.Instance, token)
+    {
+        public Action WhileDown;
+
+        protected override Task ReconnectAsync()
+        {
+            if (!Client.IsConnected)
+                WhileDown?.Invoke();
+            return base.ReconnectAsync();
+        }
     }
 
     [Fact]

@@ -127,6 +127,8 @@ public class ImapIdleClient : IDisposable
             }
         }
 
+        // Messages expunged while the connection was down are missing from the fetch, so they leave the list.
+        messages.RemoveAll(m => !fetched.Any(f => f.UniqueId == m.UniqueId));
         foreach (var message in fetched)
         {
             // UniqueId decides what is new, so a refetch after reconnecting reports only unseen
@@ -192,19 +194,25 @@ public class ImapIdleClient : IDisposable
             {
                 Logger?.LogError("IdleAsync ImapProtocolException: " + exc.Message);
                 await ReconnectAsync();
+                // Messages may have come or gone while the connection was down, so the list is fetched anew.
+                MessagesArrived = true;
+                break;
             }
             catch (IOException exc)
             {
                 Logger?.LogError("IdleAsync IOException: " + exc.Message);
                 await ReconnectAsync();
+                // Messages may have come or gone while the connection was down, so the list is fetched anew.
+                MessagesArrived = true;
+                break;
             }
         }
     }
 
     protected virtual async Task IdleAsync()
     {
-        // Each pass waits once, then fetches only if a handler flagged new arrivals. The flag is
-        // reset after the fetch succeeds.
+        // Each pass waits once, then fetches only if a handler flagged new arrivals or the connection
+        // was made anew. The flag is reset after the fetch succeeds.
         while (!CancellationToken.IsCancellationRequested)
         {
             try
