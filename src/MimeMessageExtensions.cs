@@ -19,7 +19,7 @@ namespace QuaraNo.Common.Mail
         {
             var privateKeyStream = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(dkimPrivateKey));
             disposer.Add(privateKeyStream);
-            SignMessage(message, disposer, dkimDomain, (Stream)privateKeyStream, dkimSelector);
+            SignMessage(message, disposer, dkimDomain, privateKeyStream, dkimSelector);
         }
 
         /// <summary>
