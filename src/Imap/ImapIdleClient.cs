@@ -289,13 +289,12 @@ public class ImapIdleClient : IDisposable
     public virtual async Task<MimeKit.MimeMessage> GetMessageAsync(UniqueId uid)
     {
         // Returns null when cancelled or on any failure, so callers must handle null.
-        var token = CancellationToken;
-        if (token.IsCancellationRequested) return null;
+        if (CancellationToken.IsCancellationRequested) return null;
 
         try
         {
             Logger?.LogDebug($"GetMessageAsync:{uid}");
-            return await Client.Inbox.GetMessageAsync(uid, token);
+            return await Client.Inbox.GetMessageAsync(uid, CancellationToken);
         }
         catch (Exception e)
         {
